@@ -278,8 +278,8 @@ namespace SendXML
         /// </summary>
         private async void Form1_Load(object sender, EventArgs e)
         {
-            Bientoancuc.patchlog = Application.StartupPath + @"\log.mdb";
-            Bientoancuc.patch = Application.StartupPath + @"\data.mdb";           
+            Bientoancuc.patchlog = Path.Combine(Application.StartupPath, "log.mdb");
+            Bientoancuc.patch = Path.Combine(Application.StartupPath, "data.mdb");           
             assces = new Connect();
             log = new Log();
 
@@ -289,6 +289,8 @@ namespace SendXML
             DataTable dtpathin = assces.LayDataTable("select config_id,config_value from config where config_id='file_out0'");
             DataTable dtpatheror = assces.LayDataTable("select config_id,config_value from config where config_id='file_error'");
             DataTable dtpathsuscees = assces.LayDataTable("select config_id,config_value from config where config_id='file_success'");
+            DataTable dturlgateway = assces.LayDataTable("select config_id,config_value from config where config_id='url_gateway'");
+            DataTable dturlportal = assces.LayDataTable("select config_id,config_value from config where config_id='url_portal'");
 
             // Bientoancuc.User is used later as a prefix source: its first two characters become
             // maTinh and its first five become maCSKCB in the gateway queries.
@@ -300,6 +302,10 @@ namespace SendXML
             Bientoancuc.patchgoi = dtpathin.Rows[0][1].ToString();
             Bientoancuc.patcherror = dtpatheror.Rows[0][1].ToString();
             Bientoancuc.patchsuscess = dtpathsuscees.Rows[0][1].ToString();
+            // Base addresses of the gateway, for the token and every api/egw call, and of the
+            // portal, for InsurancePortal.
+            Bientoancuc.urlgateway = dturlgateway.Rows[0][1].ToString();
+            Bientoancuc.urlportal = dturlportal.Rows[0][1].ToString();
 
             // Info returns encrypted credentials for the user, and both are decrypted with
             // cap.encry before AutoLoginApi signs in and returns the cookie that the listener
@@ -328,7 +334,7 @@ namespace SendXML
             HttpClient httpClient = new HttpClient();
             try
             {
-                httpClient.BaseAddress = new Uri("https://egw.baohiemxahoi.gov.vn");
+                httpClient.BaseAddress = new Uri(Bientoancuc.urlgateway);
                 httpClient.DefaultRequestHeaders.Accept.Clear();
                 httpClient.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
                 // Set just below int.MaxValue, the largest value HttpClient accepts for this
@@ -378,7 +384,7 @@ namespace SendXML
 
             using (HttpClient _httpClient = new HttpClient())
             {
-                _httpClient.BaseAddress = new Uri("https://egw.baohiemxahoi.gov.vn/");
+                _httpClient.BaseAddress = new Uri(Bientoancuc.urlgateway);
                 _httpClient.DefaultRequestHeaders.Accept.Clear();
                 _httpClient.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
                 _httpClient.MaxResponseContentBufferSize = 2000005000;
@@ -411,7 +417,7 @@ namespace SendXML
 
             using (HttpClient _httpClient = new HttpClient())
             {
-                _httpClient.BaseAddress = new Uri("https://egw.baohiemxahoi.gov.vn/");
+                _httpClient.BaseAddress = new Uri(Bientoancuc.urlgateway);
                 _httpClient.DefaultRequestHeaders.Accept.Clear();
                 _httpClient.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
                 _httpClient.MaxResponseContentBufferSize = 2000005000;
@@ -446,7 +452,7 @@ namespace SendXML
 
             using (HttpClient _httpClient = new HttpClient())
             {
-                _httpClient.BaseAddress = new Uri("https://egw.baohiemxahoi.gov.vn/");
+                _httpClient.BaseAddress = new Uri(Bientoancuc.urlgateway);
                 _httpClient.DefaultRequestHeaders.Accept.Clear();
                 _httpClient.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
                 _httpClient.MaxResponseContentBufferSize = 2000005000;
@@ -488,7 +494,7 @@ namespace SendXML
 
             using (HttpClient _httpClient = new HttpClient())
             {
-                _httpClient.BaseAddress = new Uri("https://egw.baohiemxahoi.gov.vn/");
+                _httpClient.BaseAddress = new Uri(Bientoancuc.urlgateway);
                 _httpClient.DefaultRequestHeaders.Accept.Clear();
                 _httpClient.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
                 _httpClient.MaxResponseContentBufferSize = 2000005000;
@@ -519,7 +525,7 @@ namespace SendXML
 
             using (HttpClient _httpClient = new HttpClient())
             {
-                _httpClient.BaseAddress = new Uri("https://egw.baohiemxahoi.gov.vn/");
+                _httpClient.BaseAddress = new Uri(Bientoancuc.urlgateway);
                 _httpClient.DefaultRequestHeaders.Accept.Clear();
                 _httpClient.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
                 _httpClient.MaxResponseContentBufferSize = 2000005000;
@@ -549,7 +555,7 @@ namespace SendXML
 
             using (HttpClient _httpClient = new HttpClient())
             {
-                _httpClient.BaseAddress = new Uri("https://egw.baohiemxahoi.gov.vn/");
+                _httpClient.BaseAddress = new Uri(Bientoancuc.urlgateway);
                 _httpClient.DefaultRequestHeaders.Accept.Clear();
                 _httpClient.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
                 _httpClient.MaxResponseContentBufferSize = 2000005000;
@@ -579,7 +585,7 @@ namespace SendXML
 
             using (HttpClient _httpClient = new HttpClient())
             {
-                _httpClient.BaseAddress = new Uri("https://egw.baohiemxahoi.gov.vn/");
+                _httpClient.BaseAddress = new Uri(Bientoancuc.urlgateway);
                 _httpClient.DefaultRequestHeaders.Accept.Clear();
                 _httpClient.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
                 _httpClient.MaxResponseContentBufferSize = 2000005000;
@@ -608,7 +614,7 @@ namespace SendXML
 
             using (HttpClient _httpClient = new HttpClient())
             {
-                _httpClient.BaseAddress = new Uri("https://egw.baohiemxahoi.gov.vn/");
+                _httpClient.BaseAddress = new Uri(Bientoancuc.urlgateway);
                 _httpClient.DefaultRequestHeaders.Accept.Clear();
                 _httpClient.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
                 _httpClient.MaxResponseContentBufferSize = 2000005000;
