@@ -76,6 +76,7 @@ namespace SendXML
         public Form1()
         {            
             InitializeComponent();
+            nSockets = new ArrayList();
 
             //Khởi tạo một đối tượng BackgroundWorker.
             backgroundWorker = new BackgroundWorker();
@@ -177,7 +178,7 @@ namespace SendXML
                                 socket.Send(buffer);
 
                             }
-                            if (cookie != string.Empty)
+                            else if (cookie != string.Empty)
                             {
                                 // The trimmed message is passed as the lookup key together with
                                 // the session cookie. The reply joins columns 1 to 5 of the first
@@ -256,17 +257,19 @@ namespace SendXML
 
                         // Nhận thông điệp từ máy khách
                         socket.Receive(buffer, 0, buffer.Length, SocketFlags.None);
-                        string msg = Encoding.UTF8.GetString(buffer);
+                        string msg = cleanMessage(buffer);
 
-                        // Echo reply: "ping" comes back as "Server has recieve: ping", followed by
-                        // the buffer's zero padding, because msg is not passed through
-                        // cleanMessage.
+                        // Echo reply: "ping" comes back as "Server has recieve: ping"; cleanMessage
+                        // drops the buffer's zero padding.
                         string el = "Server has recieve: " + msg;
 
                         buffer = Encoding.UTF8.GetBytes(el);
                         //Gửi trả thông điệp về máy khách
                         socket.Send(buffer);                        
                         socket.Close();
+                        // One exchange per connection; leaving also releases lock(this) for the
+                        // next socket.
+                        break;
                     }
                 }
             }

@@ -114,16 +114,17 @@ namespace SendXML.Tests
             throw new TimeoutException("SendXML did not start its listener");
         }
 
-        /// <summary>Sends one line on a new connection to the port and returns the first reply.</summary>
-        public static string Ask(string message, int port = 9999)
+        /// <summary>
+        /// Sends one line on a new connection to 127.0.0.1:9999 and returns all that comes back
+        /// until the listener closes the connection.
+        /// </summary>
+        public static string Ask(string message)
         {
-            using (TcpClient client = new TcpClient("127.0.0.1", port))
+            using (TcpClient client = new TcpClient("127.0.0.1", 9999))
             {
                 client.ReceiveTimeout = 10000;
                 client.Client.Send(Encoding.UTF8.GetBytes(message));
-                byte[] buffer = new byte[1024];
-                int n = client.Client.Receive(buffer);
-                return Encoding.UTF8.GetString(buffer, 0, n);
+                return new StreamReader(client.GetStream(), Encoding.UTF8).ReadToEnd();
             }
         }
 
