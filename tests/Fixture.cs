@@ -82,10 +82,10 @@ namespace SendXML.Tests
 
         /// <summary>
         /// Starts SendXML.exe from the test output, with data.mdb and log.mdb beside it for user,
-        /// and waits until its listener on 127.0.0.1:9999 takes connections, the last step of
-        /// Form1_Load.
+        /// waits until its listener on 127.0.0.1:9999 takes connections, the last step of
+        /// Form1_Load, then runs check and stops it.
         /// </summary>
-        public Process Start(string user)
+        public void WithSendXML(string user, Action check)
         {
             string bin = AppDomain.CurrentDomain.BaseDirectory;
             string own = Path.Combine(Folder, user);
@@ -98,20 +98,27 @@ namespace SendXML.Tests
             Process sendxml = Process.Start(info);
             sendxml.ErrorDataReceived += delegate { };
             sendxml.BeginErrorReadLine();
-            for (int i = 0; i < 300; i++)
+            try
             {
-                try
+                for (int i = 0; ; i++)
                 {
-                    new TcpClient("127.0.0.1", 9999).Close();
-                    return sendxml;
+                    try
+                    {
+                        new TcpClient("127.0.0.1", 9999).Close();
+                        break;
+                    }
+                    catch (SocketException) when (i < 300)
+                    {
+                        Thread.Sleep(200);
+                    }
                 }
-                catch (SocketException)
-                {
-                    Thread.Sleep(200);
-                }
+                check();
             }
-            sendxml.Kill();
-            throw new TimeoutException("SendXML did not start its listener");
+            finally
+            {
+                sendxml.Kill();
+                sendxml.WaitForExit();
+            }
         }
 
         /// <summary>

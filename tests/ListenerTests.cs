@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.Net.Sockets;
 using System.Threading;
 using Xunit;
@@ -16,44 +15,28 @@ namespace SendXML.Tests
             this.fixture = fixture;
         }
 
-        static void Stop(Process sendxml)
-        {
-            sendxml.Kill();
-            sendxml.WaitForExit();
-        }
-
         [Fact]
         public void Health_check_then_card_lookups_one_per_connection()
         {
             Fixture.ClaimFile(Bientoancuc.patchgoi, "cards.xml", Fixture.TongHop("L1", "GD4797900000301", "Hoàng Văn L"), Fixture.TongHop("L2", "HN2797900000302", "Đặng Thị M", "19900215"));
             Fixture.Call(fixture.Form, "timer1_Tick");
-            Process sendxml = fixture.Start(Fixture.User);
-            try
+            fixture.WithSendXML(Fixture.User, () =>
             {
                 Assert.Equal("OK", Fixture.Ask("checkserver"));
                 Assert.Equal("GD4797900000301|Hoàng Văn L|19800101|1|79001", Fixture.Ask("GD4797900000301"));
                 Assert.Equal("HN2797900000302|Đặng Thị M|19900215|1|79001", Fixture.Ask("HN2797900000302\r\n"));
-            }
-            finally
-            {
-                Stop(sendxml);
-            }
+            });
         }
 
         [Fact]
         public void A_refused_sign_in_answers_Wait()
         {
             // The portal holds no password for another facility, so its sign-in is refused.
-            Process sendxml = fixture.Start("79002khac");
-            try
+            fixture.WithSendXML("79002khac", () =>
             {
                 Assert.Equal("Wait", Fixture.Ask("checkserver"));
                 Assert.Equal("Wait", Fixture.Ask("GD4797900000301"));
-            }
-            finally
-            {
-                Stop(sendxml);
-            }
+            });
         }
 
         [Fact]

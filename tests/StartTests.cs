@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
@@ -20,8 +19,7 @@ namespace SendXML.Tests
         public void Start_signs_in_listens_and_runs_timer1()
         {
             string own = Path.Combine(fixture.Folder, Fixture.User);
-            Process sendxml = fixture.Start(Fixture.User);
-            try
+            fixture.WithSendXML(Fixture.User, () =>
             {
                 Assert.Equal("OK", Fixture.Ask("checkserver"));
                 Fixture.ClaimFile(Path.Combine(own, "outgoing"), "start.xml", Fixture.TongHop("START1", "GD4797900000009", "Trần Thị B"));
@@ -29,12 +27,7 @@ namespace SendXML.Tests
                 for (int i = 0; i < 60 && !File.Exists(sent); i++)
                     Thread.Sleep(500);
                 Assert.True(File.Exists(sent));
-            }
-            finally
-            {
-                sendxml.Kill();
-                sendxml.WaitForExit();
-            }
+            });
         }
 
         [Fact]
