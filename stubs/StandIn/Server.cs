@@ -188,7 +188,7 @@ namespace StandIn
             }
             catch (Exception)
             {
-                return new { maKetQua = "400", maGiaoDich = (string)null };
+                received.Clear();
             }
             if (received.Count == 0)
                 return new { maKetQua = "400", maGiaoDich = (string)null };
