@@ -1,3 +1,4 @@
+using System;
 using System.Data;
 using System.Data.Odbc;
 
@@ -32,7 +33,8 @@ namespace SendXML
         }
 
         /// <summary>
-        /// Runs one statement whose '?' marks take the values in order; returns the rows changed.
+        /// Runs one statement whose '?' marks take the values in order, a null as NULL; returns the
+        /// rows changed.
         /// </summary>
         protected int ThucThi(string sql, params object[] values)
         {
@@ -40,7 +42,7 @@ namespace SendXML
             using (OdbcCommand cmd = new OdbcCommand(sql, cn))
             {
                 foreach (object value in values)
-                    cmd.Parameters.AddWithValue("?", value);
+                    cmd.Parameters.AddWithValue("?", value ?? DBNull.Value);
                 cn.Open();
                 return cmd.ExecuteNonQuery();
             }

@@ -137,8 +137,8 @@ namespace SendXML
         }
         /// <summary>
         /// Serves one connection at a time: accept, read once, reply, close, then accept the next.
-        /// A request is either "checkserver" or a card number to look up. Any exception, such as a
-        /// failed lookup, ends the catch block and stops the listener for the rest of the run.
+        /// A request is either "checkserver" or a card number to look up. An exception in one
+        /// exchange, such as a failed lookup, closes that connection without a reply.
         /// </summary>
         private async void backgroundWorker_DoWork(
           object sender, DoWorkEventArgs e)
@@ -154,49 +154,57 @@ namespace SendXML
                 {
                     if (socket.Connected)
                     {
-                        byte[] buffer = new byte[255];
-                        // A single Receive call reads at most 255 bytes, so a request must arrive
-                        // in one read, and anything longer is cut off.
-                        socket.Receive(buffer, 0, buffer.Length, SocketFlags.None);                        
-                        message = cleanMessage(buffer);
-                        // An empty message, for example a client that connects and closes without
-                        // sending, gets no reply; the socket is just closed.
-                        if (message != "")
+                        try
                         {
-                            flash = false;
-                            // Health check: "OK" once the login has produced a cookie, otherwise
-                            // "Wait".
-                            if (message.Trim() == "checkserver")
+                            byte[] buffer = new byte[255];
+                            // A single Receive call reads at most 255 bytes, so a request must arrive
+                            // in one read, and anything longer is cut off.
+                            socket.Receive(buffer, 0, buffer.Length, SocketFlags.None);                        
+                            message = cleanMessage(buffer);
+                            // An empty message, for example a client that connects and closes without
+                            // sending, gets no reply; the socket is just closed.
+                            if (message != "")
                             {
-                                if (cookie != string.Empty)
-                                    answer = "OK";
+                                flash = false;
+                                // Health check: "OK" once the login has produced a cookie, otherwise
+                                // "Wait".
+                                if (message.Trim() == "checkserver")
+                                {
+                                    if (cookie != string.Empty)
+                                        answer = "OK";
+                                    else
+                                    {
+                                        answer = "Wait";
+                                    }
+                                    buffer = System.Text.Encoding.UTF8.GetBytes(answer);
+                                    socket.Send(buffer);
+
+                                }
+                                else if (cookie != string.Empty)
+                                {
+                                    // The trimmed message is passed as the lookup key together with
+                                    // the session cookie. The reply joins columns 1 to 5 of the first
+                                    // row with '|', so a row [x, a, b, c, d, e] becomes "a|b|c|d|e".
+                                    // An empty table throws here, and the exchange ends with no reply.
+                                    DataTable dt = await InsurancePortal.GetBHYTGD(cookie, message.Trim());
+                                    answer = dt.Rows[0][1].ToString() + "|" + dt.Rows[0][2].ToString() + "|" + dt.Rows[0][3].ToString() + "|" + dt.Rows[0][4].ToString() + "|" + dt.Rows[0][5].ToString();
+                                    buffer = System.Text.Encoding.UTF8.GetBytes(answer);
+                                    socket.Send(buffer);
+                                }
                                 else
                                 {
                                     answer = "Wait";
+                                    buffer = System.Text.Encoding.UTF8.GetBytes(answer);
+                                    socket.Send(buffer);
                                 }
-                                buffer = System.Text.Encoding.UTF8.GetBytes(answer);
-                                socket.Send(buffer);
-
+                                message = "";
+                                flash = true;
                             }
-                            else if (cookie != string.Empty)
-                            {
-                                // The trimmed message is passed as the lookup key together with
-                                // the session cookie. The reply joins columns 1 to 5 of the first
-                                // row with '|', so a row [x, a, b, c, d, e] becomes "a|b|c|d|e".
-                                // An empty table throws here, which ends the listener through the
-                                // catch.
-                                DataTable dt = await InsurancePortal.GetBHYTGD(cookie, message.Trim());
-                                answer = dt.Rows[0][1].ToString() + "|" + dt.Rows[0][2].ToString() + "|" + dt.Rows[0][3].ToString() + "|" + dt.Rows[0][4].ToString() + "|" + dt.Rows[0][5].ToString();
-                                buffer = System.Text.Encoding.UTF8.GetBytes(answer);
-                                socket.Send(buffer);
-                            }
-                            else
-                            {
-                                answer = "Wait";
-                                buffer = System.Text.Encoding.UTF8.GetBytes(answer);
-                                socket.Send(buffer);
-                            }
-                            message = "";
+                        }
+                        catch (Exception)
+                        {
+                            // A failed lookup or a broken connection ends only this exchange: the
+                            // socket is closed with no reply and the next client is served.
                             flash = true;
                         }
                         // Each connection carries exactly one exchange; the client must reconnect
@@ -373,8 +381,8 @@ namespace SendXML
         /// Reads the whole file and posts it as the JSON body. Json.NET writes a byte[] as one
         /// base64 string. The query carries loaiHoSo 3 and two prefixes of the user name: for a
         /// user "01234xyz", maTinh is "01" and maCSKCB is "01234". A user name shorter than five
-        /// characters makes Substring throw. A non-success status returns null, which timer1_Tick
-        /// then dereferences.
+        /// characters makes Substring throw. A non-success status comes back as the result code,
+        /// so that timer1_Tick moves the file to the error folder and logs it.
         /// </summary>
         public KQGuiHS SendXMLAuto(string files)
         {
@@ -401,7 +409,7 @@ namespace SendXML
                 }
                 else
                 {
-                    return null;
+                    return new KQGuiHS { maKetQua = ((int)responeMon.StatusCode).ToString() };
                 }
 
             }
@@ -1008,17 +1016,17 @@ namespace SendXML
                                     {
                                         HoSoKCB ketqua = kq.hoSoKCB;
                                         Xml1 xml1 = ketqua.xml1;
-                                        // These keep "0" when the response has no payment value.
+                                        // Each keeps "0" when the response lacks its value.
                                         string thanhtoan = "0";
                                         string tinhtranggui = "0";
                                         string loidulieu = "0";
                                         if (xml1.Xuattoan != null)
                                             thanhtoan = xml1.Xuattoan.ToString();
-                                        if (xml1.Xuattoan != null)
+                                        if (xml1.Tinhtranggui != null)
                                             tinhtranggui = xml1.Tinhtranggui.ToString();
-                                        if (xml1.Xuattoan != null)
+                                        if (xml1.Loidulieu != null)
                                             loidulieu = xml1.Loidulieu.ToString();
-                                        log.UpdateTTMaHS(dt3.Rows[i][0].ToString(), xml1.Tinhtranggui.ToString(), xml1.Loidulieu.ToString(), thanhtoan);
+                                        log.UpdateTTMaHS(dt3.Rows[i][0].ToString(), tinhtranggui, loidulieu, thanhtoan);
 
                                     }
                                 }

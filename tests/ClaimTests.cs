@@ -66,6 +66,11 @@ namespace SendXML.Tests
             Send("nohoso.xml");
             Assert.True(File.Exists(Path.Combine(Bientoancuc.patcherror, "nohoso.xml")));
 
+            // An upload that the gateway answers with 503 goes to the error folder with that code.
+            Fixture.WithGateway(route => null, () => Send("down.xml", Fixture.TongHop("T1DOWN", "GD4797900000103", "Lý Văn D")));
+            Assert.True(File.Exists(Path.Combine(Bientoancuc.patcherror, "down.xml")));
+            Assert.Equal("503", Rows("T1DOWN").Single()["maKetQua"]);
+
             string outgoing = Bientoancuc.patchgoi;
             Bientoancuc.patchgoi = Path.Combine(outgoing, "missing");
             try
@@ -97,6 +102,15 @@ namespace SendXML.Tests
             Assert.Equal("80000", ok["thanhtoan"]);
             Assert.Equal("2", bad["loidulieu"]);
             Assert.Equal("0", bad["thanhtoan"]);
+
+            // A record detail with a payment but no send status or error count keeps "0" for each.
+            new Log().UpdateTTMaHS(ok["ma_hs"].ToString(), "999", null, null);
+            Fixture.WithGateway(route => route == "api/egw/nhanHoSoKCBChiTiet" ? "{\"maKetQua\":\"200\",\"hoSoKCB\":{\"xml1\":{\"xuatToan\":50000}}}" : null,
+                () => Fixture.Call(form, "timer2_Tick"));
+            ok = Rows("T2OK").Single();
+            Assert.Equal(0L, Convert.ToInt64(ok["trang_thai"]));
+            Assert.Equal("0", ok["loidulieu"]);
+            Assert.Equal("50000", ok["thanhtoan"]);
         }
 
         [Fact]

@@ -33,10 +33,7 @@ namespace SendXML.Tests
 
         public Fixture()
         {
-            TcpListener free = new TcpListener(IPAddress.Loopback, 0);
-            free.Start();
-            int port = ((IPEndPoint)free.LocalEndpoint).Port;
-            free.Stop();
+            int port = FreePort();
             new StandIn.Server(port, User, Password).Start();
 
             Bientoancuc.User = User;
@@ -49,6 +46,63 @@ namespace SendXML.Tests
             Database(Bientoancuc.patchlog, "log.sql");
             Form = new Form1();
             Field("log").SetValue(Form, new Log());
+        }
+
+        static int FreePort()
+        {
+            TcpListener free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            int port = ((IPEndPoint)free.LocalEndpoint).Port;
+            free.Stop();
+            return port;
+        }
+
+        /// <summary>
+        /// Points the gateway, for the time of act, at a server of the test's own that gives a
+        /// token, answers a route with the JSON that answer gives, and with 503 where that is null.
+        /// </summary>
+        public static void WithGateway(Func<string, string> answer, Action act)
+        {
+            HttpListener gateway = new HttpListener();
+            string url = "http://127.0.0.1:" + FreePort() + "/";
+            gateway.Prefixes.Add(url);
+            gateway.Start();
+            new Thread(() =>
+            {
+                try
+                {
+                    while (gateway.IsListening)
+                    {
+                        HttpListenerContext ctx = gateway.GetContext();
+                        string route = ctx.Request.Url.AbsolutePath.Trim('/');
+                        string json = route == "api/token/take" ? "{\"APIKey\":{\"access_token\":\"a\",\"id_token\":\"b\"}}" : answer(route);
+                        if (json == null)
+                            ctx.Response.StatusCode = 503;
+                        else
+                        {
+                            byte[] data = Encoding.UTF8.GetBytes(json);
+                            ctx.Response.ContentType = "application/json";
+                            ctx.Response.OutputStream.Write(data, 0, data.Length);
+                        }
+                        ctx.Response.Close();
+                    }
+                }
+                catch (Exception)
+                {
+                    // Close ends a waiting GetContext.
+                }
+            }) { IsBackground = true }.Start();
+            string standIn = Bientoancuc.urlgateway;
+            Bientoancuc.urlgateway = url;
+            try
+            {
+                act();
+            }
+            finally
+            {
+                Bientoancuc.urlgateway = standIn;
+                gateway.Close();
+            }
         }
 
         public static FieldInfo Field(string name)

@@ -25,6 +25,9 @@ namespace SendXML.Tests
                 Assert.Equal("OK", Fixture.Ask("checkserver"));
                 Assert.Equal("GD4797900000301|Hoàng Văn L|19800101|1|79001", Fixture.Ask("GD4797900000301"));
                 Assert.Equal("HN2797900000302|Đặng Thị M|19900215|1|79001", Fixture.Ask("HN2797900000302\r\n"));
+                // A card that the portal doesn't know gets no reply, and the listener goes on.
+                Assert.Equal("", Fixture.Ask("GD4797900000399"));
+                Assert.Equal("OK", Fixture.Ask("checkserver"));
             });
         }
 
