@@ -341,16 +341,14 @@ namespace SendXML
             // blocks on .Result and returns the APIKey from the response, or null on a non-success
             // status. Callers read apiKey.access_token straight away, so a null result throws
             // NullReferenceException, and the calling timer's catch reports it.
-            ApiKey result;
-            HttpClient httpClient = new HttpClient();
-            try
+            using (HttpClient httpClient = new HttpClient())
             {
                 httpClient.BaseAddress = new Uri(Bientoancuc.urlgateway);
                 httpClient.DefaultRequestHeaders.Accept.Clear();
                 httpClient.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
                 // Set just below int.MaxValue, the largest value HttpClient accepts for this
                 // property, so large responses are not rejected for size.
-                httpClient.MaxResponseContentBufferSize = (long)2000005000;
+                httpClient.MaxResponseContentBufferSize = 2000005000;
                 Dictionary<string, string> dictionary = new Dictionary<string, string>();
                 dictionary.Add("username", Bientoancuc.User);
                 dictionary.Add("password", Bientoancuc.Pasword);
@@ -358,23 +356,11 @@ namespace SendXML
                 // .Result blocks the calling thread; the timers run on the UI thread, so the form
                 // is unresponsive until the gateway answers.
                 HttpResponseMessage httpResponseMessage = httpClient.PostAsync("api/token/take", content).Result;
-                KQPhienLamViec kQPhienLamViec = new KQPhienLamViec();
                 if (httpResponseMessage.IsSuccessStatusCode)
                 {
-                    kQPhienLamViec = httpResponseMessage.Content.ReadAsAsync<KQPhienLamViec>().Result;
-                    result = kQPhienLamViec.APIKey;
-                    return result;
+                    return httpResponseMessage.Content.ReadAsAsync<KQPhienLamViec>().Result.APIKey;
                 }
                 return null;
-            }
-            finally
-            {
-                // The finally block disposes the client on every path, including when PostAsync or
-                // deserialization throws.
-                if (httpClient != null)
-                {
-                    ((IDisposable)httpClient).Dispose();
-                }
             }
         }
         /// <summary>
@@ -386,8 +372,7 @@ namespace SendXML
         /// </summary>
         public KQGuiHS SendXMLAuto(string files)
         {
-            ApiKey apiKey = new ApiKey();
-            apiKey = Token();
+            ApiKey apiKey = Token();
 
             Byte[] dt = File.ReadAllBytes(files);
 
@@ -404,8 +389,7 @@ namespace SendXML
                 HttpResponseMessage responeMon = _httpClient.PostAsJsonAsync<Byte[]>(api, dt).Result;
                 if (responeMon.IsSuccessStatusCode)
                 {
-                    var ans = (KQGuiHS)responeMon.Content.ReadAsAsync<KQGuiHS>().Result;
-                    return ans;
+                    return responeMon.Content.ReadAsAsync<KQGuiHS>().Result;
                 }
                 else
                 {
@@ -421,8 +405,7 @@ namespace SendXML
         /// </summary>
         public KQNhanLichSuKCBBS NhanLichSuKCB2018(string maThe, string hoTen, string ngaySinh)
         {
-            ApiKey apiKey = new ApiKey();
-            apiKey = Token();
+            ApiKey apiKey = Token();
 
             string apit = string.Format("api/egw/NhanLichSuKCB2018?token={0}&id_token={1}&username={2}&password={3}", apiKey.access_token, apiKey.id_token, Bientoancuc.User, Bientoancuc.Pasword);
 
@@ -440,8 +423,7 @@ namespace SendXML
                 }).Result;
                 if (responeMon.IsSuccessStatusCode)
                 {
-                    var abc=(KQNhanLichSuKCBBS)responeMon.Content.ReadAsAsync<KQNhanLichSuKCBBS>().Result;
-                    return abc;
+                    return responeMon.Content.ReadAsAsync<KQNhanLichSuKCBBS>().Result;
                 }
                 else
                 {
@@ -456,8 +438,7 @@ namespace SendXML
         /// </summary>
         public KQNhanLichSuKCB595 NhanLichSuKCB595(string maThe, string hoTen, string ngaySinh, string gioiTinh, string maKCB, string ngayBD, string ngayKT)
         {
-            ApiKey apiKey = new ApiKey();
-            apiKey = Token();
+            ApiKey apiKey = Token();
 
             string apit = string.Format("api/egw/NhanLichSuKCB2018?token={0}&id_token={1}&username={2}&password={3}", apiKey.access_token, apiKey.id_token, Bientoancuc.User, Bientoancuc.Pasword);
 
@@ -482,8 +463,7 @@ namespace SendXML
                     // Shows the raw JSON in the text box before deserializing. The response
                     // content is buffered, so it can be read a second time by ReadAsAsync.
                     textBox1.Text = responeMon.Content.ReadAsStringAsync().Result;
-                    var abc = (KQNhanLichSuKCB595)responeMon.Content.ReadAsAsync<KQNhanLichSuKCB595>().Result;
-                    return abc;
+                    return responeMon.Content.ReadAsAsync<KQNhanLichSuKCB595>().Result;
                 }
                 else
                 {
@@ -498,8 +478,7 @@ namespace SendXML
         /// </summary>
         public NhanChiTietHSKCB NhanHSKCBChiTiet(string maHS)
         {
-            ApiKey apiKey = new ApiKey();
-            apiKey = Token();
+            ApiKey apiKey = Token();
 
             string apit = string.Format("api/egw/nhanHoSoKCBChiTiet?token={0}&id_token={1}&username={2}&password={3}&maHoSo={4}", apiKey.access_token, apiKey.id_token, Bientoancuc.User, Bientoancuc.Pasword, maHS);
 
@@ -513,8 +492,7 @@ namespace SendXML
                 if (responeMon.IsSuccessStatusCode)
                 {
                     textBox1.Text = responeMon.Content.ReadAsStringAsync().Result;
-                    var abc = (NhanChiTietHSKCB)responeMon.Content.ReadAsAsync<NhanChiTietHSKCB>().Result;
-                    return abc;
+                    return responeMon.Content.ReadAsAsync<NhanChiTietHSKCB>().Result;
                 }
                 else
                 {
@@ -529,8 +507,7 @@ namespace SendXML
         /// </summary>
         public DsKQGuiHosoNgay2018 NhanKQTiepNhanHS4210(string tuNgay, string denNgay)
         {
-            ApiKey apiKey = new ApiKey();
-            apiKey = Token();
+            ApiKey apiKey = Token();
 
             string apit = string.Format("api/egw/NhanKQTiepNhanHS4210?token={0}&id_token={1}&username={2}&password={3}&loaiHoSo={4}&maCSKCB={5}&tuNgay={6}&denNgay={7}", apiKey.access_token, apiKey.id_token, Bientoancuc.User, Bientoancuc.Pasword, 3, Bientoancuc.User.Substring(0,5), tuNgay, denNgay);
 
@@ -543,8 +520,7 @@ namespace SendXML
                 HttpResponseMessage responeMon = _httpClient.PostAsJsonAsync<EmptyRequest>(apit, new EmptyRequest { }).Result;
                 if (responeMon.IsSuccessStatusCode)
                 {
-                    var abc = (DsKQGuiHosoNgay2018)responeMon.Content.ReadAsAsync<DsKQGuiHosoNgay2018>().Result;
-                    return abc;
+                    return responeMon.Content.ReadAsAsync<DsKQGuiHosoNgay2018>().Result;
                 }
                 else
                 {
@@ -559,8 +535,7 @@ namespace SendXML
         /// </summary>
         public NhanChiTietHSNgay4210 NhanChiTietHSNgay4210(string ngayGui)
         {
-            ApiKey apiKey = new ApiKey();
-            apiKey = Token();
+            ApiKey apiKey = Token();
 
             string apit = string.Format("api/egw/NhanChiTietHSNgay4210?token={0}&id_token={1}&username={2}&password={3}&loaiHoSo={4}&maCSKCB={5}&ngayGui={6}", apiKey.access_token, apiKey.id_token, Bientoancuc.User, Bientoancuc.Pasword, 3, Bientoancuc.User.Substring(0, 5), ngayGui);
 
@@ -573,8 +548,7 @@ namespace SendXML
                 HttpResponseMessage responeMon = _httpClient.PostAsJsonAsync<EmptyRequest>(apit, new EmptyRequest { }).Result;
                 if (responeMon.IsSuccessStatusCode)
                 {
-                    var abc = (NhanChiTietHSNgay4210)responeMon.Content.ReadAsAsync<NhanChiTietHSNgay4210>().Result;
-                    return abc;
+                    return responeMon.Content.ReadAsAsync<NhanChiTietHSNgay4210>().Result;
                 }
                 else
                 {
@@ -589,8 +563,7 @@ namespace SendXML
         /// </summary>
         public string NhanChiTietHSNgay4210Test(string ngayGui)
         {
-            ApiKey apiKey = new ApiKey();
-            apiKey = Token();
+            ApiKey apiKey = Token();
 
             string apit = string.Format("api/egw/NhanChiTietHSNgay4210?token={0}&id_token={1}&username={2}&password={3}&loaiHoSo={4}&maCSKCB={5}&ngayGui={6}", apiKey.access_token, apiKey.id_token, Bientoancuc.User, Bientoancuc.Pasword, 3, Bientoancuc.User.Substring(0, 5), ngayGui);
 
@@ -618,8 +591,7 @@ namespace SendXML
         /// </summary>
         public NhanChiTietLoiHS4210 NhanChiTietLoiHS4210(string maGiaoDich)
         {
-            ApiKey apiKey = new ApiKey();
-            apiKey = Token();
+            ApiKey apiKey = Token();
 
             string apit = string.Format("api/egw/NhanChiTietLoiHS4210?token={0}&id_token={1}&username={2}&password={3}&maCSKCB={4}&maGiaoDich={5}", apiKey.access_token, apiKey.id_token, Bientoancuc.User, Bientoancuc.Pasword, Bientoancuc.User.Substring(0, 5), maGiaoDich);
 
@@ -632,8 +604,7 @@ namespace SendXML
                 HttpResponseMessage responeMon = _httpClient.PostAsJsonAsync<EmptyRequest>(apit, new EmptyRequest { }).Result;
                 if (responeMon.IsSuccessStatusCode)
                 {
-                    var abc = (NhanChiTietLoiHS4210)responeMon.Content.ReadAsAsync<NhanChiTietLoiHS4210>().Result;
-                    return abc;
+                    return responeMon.Content.ReadAsAsync<NhanChiTietLoiHS4210>().Result;
                 }
                 else
                 {
