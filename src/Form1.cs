@@ -223,13 +223,13 @@ namespace SendXML
             
         } 
         /// <summary>
-        /// Accepts on port 9999 in a loop and starts one handler thread for each connection. Each
+        /// Accepts on PORT_NUMBER in a loop and starts one handler thread for each connection. Each
         /// socket is added to nSockets under lock(this) just before its thread starts, so that the
         /// thread can find it.
         /// </summary>
         public void listenerThread()
         {
-            TcpListener tcpListener = new TcpListener(9999);
+            TcpListener tcpListener = new TcpListener(PORT_NUMBER);
             tcpListener.Start();
             while (true)
             {
