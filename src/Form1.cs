@@ -713,7 +713,6 @@ namespace SendXML
                             string t_bncct = "";
                             string t_bntt = "";
                             string path = "";
-                            string ma_hs = "";
 
                             // One row per claim with 18 columns. The column order is not the order
                             // of reading: MA_DKBD goes to index 6, and the card validity dates go
@@ -776,7 +775,7 @@ namespace SendXML
                                 listkq[i, 10] = ngay_ra;
                                 XmlNode NGAY_TTOAN = xmlDogument.SelectSingleNode("//TONG_HOP/NGAY_TTOAN");
                                 ngay_ttoan = NGAY_TTOAN.InnerText;
-                                listkq[i, 11] = ngay_ttoan; ;
+                                listkq[i, 11] = ngay_ttoan;
                                 XmlNode THANG_QT = xmlDogument.SelectSingleNode("//TONG_HOP/THANG_QT");
                                 thang_qt = THANG_QT.InnerText;
                                 listkq[i, 12] = thang_qt;
@@ -940,25 +939,22 @@ namespace SendXML
                         KQNhanLichSuKCBBS KQLichSugui = NhanLichSuKCB2018(dt2.Rows[i][3].ToString(), dt2.Rows[i][1].ToString(), dt2.Rows[i][2].ToString());
                         if (KQLichSugui != null)
                         {
-                            if (KQLichSugui != null)
+                            if (KQLichSugui.dsLichSuKCB2018 != null)
                             {
-                                if (KQLichSugui.dsLichSuKCB2018 != null)
+                                List<DsLichSuKCB2018> dsKQ = KQLichSugui.dsLichSuKCB2018;
+                                if (dsKQ != null)
                                 {
-                                    List<DsLichSuKCB2018> dsKQ = KQLichSugui.dsLichSuKCB2018;
-                                    if (dsKQ != null)
+                                    for (int j = 0; j < dsKQ.Count; j++)
                                     {
-                                        for (int j = 0; j < dsKQ.Count; j++)
+                                        if (dsKQ[j] != null)
                                         {
-                                            if (dsKQ[j] != null)
+                                            if (dsKQ[j].ngayVao.ToString().Trim()==ngayvao && dsKQ[j].maCSKCB.Trim()==Bientoancuc.User.Substring(0, 5))
                                             {
-                                                if (dsKQ[j].ngayVao.ToString().Trim()==ngayvao && dsKQ[j].maCSKCB.Trim()==Bientoancuc.User.Substring(0, 5))
-                                                {
-                                                    // The record code is written to the log row that has
-                                                    // this ma_lk. If several history entries match, each
-                                                    // write replaces the previous one, so the last match
-                                                    // wins.
-                                                    log.UpdateMaHS(dsKQ[j].maHoSo, dt2.Rows[i][5].ToString());
-                                                }
+                                                // The record code is written to the log row that has
+                                                // this ma_lk. If several history entries match, each
+                                                // write replaces the previous one, so the last match
+                                                // wins.
+                                                log.UpdateMaHS(dsKQ[j].maHoSo, dt2.Rows[i][5].ToString());
                                             }
                                         }
                                     }
