@@ -370,11 +370,11 @@ namespace SendXML
         /// characters makes Substring throw. A non-success status comes back as the result code,
         /// so that timer1_Tick moves the file to the error folder and logs it.
         /// </summary>
-        public KQGuiHS SendXMLAuto(string files)
+        public KQGuiHS SendXMLAuto(string file)
         {
             ApiKey apiKey = Token();
 
-            Byte[] dt = File.ReadAllBytes(files);
+            Byte[] data = File.ReadAllBytes(file);
 
             string api = string.Format("api/egw/guiHoSoGiamDinh4210?token={0}&id_token={1}&username={2}&password={3}&loaiHoSo={4}&maTinh={5}&maCSKCB={6}", apiKey.access_token, apiKey.id_token, Bientoancuc.User, Bientoancuc.Pasword, 3, Bientoancuc.User.Substring(0, 2), Bientoancuc.User.Substring(0, 5));
 
@@ -386,7 +386,7 @@ namespace SendXML
                 _httpClient.MaxResponseContentBufferSize = 2000005000;
                 // The file bytes are the body and everything else, including the credentials, goes
                 // in the query string.
-                HttpResponseMessage responeMon = _httpClient.PostAsJsonAsync<Byte[]>(api, dt).Result;
+                HttpResponseMessage responeMon = _httpClient.PostAsJsonAsync<Byte[]>(api, data).Result;
                 if (responeMon.IsSuccessStatusCode)
                 {
                     return responeMon.Content.ReadAsAsync<KQGuiHS>().Result;
